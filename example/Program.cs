@@ -40,10 +40,12 @@ namespace PrilaNex.AppModel.Sql.Example
         {
             var table = new DataTable();
             table.Columns.Add("code", typeof(string));
+            table.Columns.Add("region", typeof(string));
             table.Columns.Add("name", typeof(string));
             table.Columns.Add("price", typeof(double));
+            table.Columns.Add("active", typeof(bool));
             foreach (var row in rows)
-                table.Rows.Add(row.Code, "Item " + row.Code, row.Price);
+                table.Rows.Add(row.Code, "north", "Item " + row.Code, row.Price, true);
 
             var inputId = ReplaceEntitiesOrRecords.Replace(
                 connection, true, "example", "entity", "audit", 1, inputDate, DateTime.Now, null,

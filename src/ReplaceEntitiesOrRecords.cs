@@ -382,6 +382,8 @@ where 1 = 0
                     foreach (var name in columnNames)
                     {
                         var hasIndex = colMapsDict.TryGetValue(name, out var index);
+                        if (!hasIndex && name != "start_input_id" && name != "start_date")
+                            throw new InvalidOperationException($"The column {name} is missing from the data reader");
                         colInds[i] = index;
 
                         //
@@ -596,7 +598,7 @@ where ({effFilter}" + batchFilter + @")
                 var effKeyCols = string.Join(", ", keyColumns.Select(k => Q(k)));
 
                 var ix_cmd = $@"
-create index {ix} on {Q(fmt)} ({effKeyCols});";
+create index {Q(ix)} on {Q(fmt)} ({effKeyCols});";
                 cmd2.CommandText = ix_cmd;
                 cmd2.Parameters.Clear();
                 cmd2.ExecuteNonQuery();
@@ -779,7 +781,7 @@ create index {ix} on {Q(fmt)} ({effKeyCols});";
                 effFilter = $"end_input_id is null";
             }
 
-            string fmt = CreateTempFullMainTableAndInsertData(connection, schemaName, tableName, effFilter, batchFilterPart, inputDate, inputId, isEntityTable, commandTimeout, keyColumns, useTemporaryTables);
+            string fmt = Q(CreateTempFullMainTableAndInsertData(connection, schemaName, tableName, effFilter, batchFilterPart, inputDate, inputId, isEntityTable, commandTimeout, keyColumns, useTemporaryTables));
 
 
             if (dryRun)
@@ -1116,7 +1118,7 @@ where et.{Q("id")} = eff_table.{Q("id")};
                     }
                     else if (dialect is SqlServerDialect)
                     {
-                        var inserted = insertedTableInSQLServerName;
+                        var inserted = Q(insertedTableInSQLServerName);
                         var insertedColumns = insertedInSQLServerColumnsPreppedForupdate;
 
                         cmd.CommandText = $@"

@@ -71,7 +71,7 @@ namespace PrilaNex.AppModel.Sql.Tests
 from entity e left join entity_end et on e.id = et.id order by e.code, e.start_date, e.start_input_id");
 
         /// <summary>
-        /// A reader over rows of code, region, name 'n' and price, in the entity table's columns.
+        /// A reader over rows of code, region, name 'n', price and active true, in the entity table's columns.
         /// </summary>
         protected static IDataReader EntityReader(params (string Code, string Region, double Price)[] rows)
         {
@@ -80,8 +80,9 @@ from entity e left join entity_end et on e.id = et.id order by e.code, e.start_d
             table.Columns.Add("region", typeof(string));
             table.Columns.Add("name", typeof(string));
             table.Columns.Add("price", typeof(double));
+            table.Columns.Add("active", typeof(bool));
             foreach (var row in rows)
-                table.Rows.Add(row.Code, row.Region, "n", row.Price);
+                table.Rows.Add(row.Code, row.Region, "n", row.Price, true);
             return new DataReaderBase(table.CreateDataReader());
         }
 

@@ -45,6 +45,17 @@ namespace PrilaNex.AppModel.Sql.Tests
         }
 
         [Fact]
+        public void ATableColumnTheReaderLacksThrows()
+        {
+            var table = new DataTable();
+            table.Columns.Add("code", typeof(string));
+            table.Columns.Add("price", typeof(double));
+            table.Rows.Add("A", 1.0);
+
+            Assert.Throws<InvalidOperationException>(() => ReplaceEntities(Date(1), table.CreateDataReader()));
+        }
+
+        [Fact]
         public void TheLogReceivesTheDebugMessagesOfAReplace()
         {
             var messages = new List<string>();
