@@ -382,8 +382,6 @@ where 1 = 0
                     foreach (var name in columnNames)
                     {
                         var hasIndex = colMapsDict.TryGetValue(name, out var index);
-                        if (!hasIndex && name != "start_input_id" && name != "start_date")
-                            throw new InvalidOperationException($"The column {name} is missing from the data reader");
                         colInds[i] = index;
 
                         //
@@ -407,6 +405,8 @@ where 1 = 0
                         }
                         else
                         {
+                            if (!hasIndex)
+                                throw new InvalidOperationException($"The column {name} is missing from the data reader");
                             npgsqlTypes[i] = MapToNpgsqlDbType(Nullable.GetUnderlyingType(colTypes[i]) ?? colTypes[i]);
                         }
                         ++i;

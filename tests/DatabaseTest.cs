@@ -67,8 +67,8 @@ namespace PrilaNex.AppModel.Sql.Tests
             return rows;
         }
 
-        protected List<string> EntityRows() => Rows(@"select e.code, e.price, e.start_date, e.start_input_id, et.end_date, et.end_input_id
-from entity e left join entity_end et on e.id = et.id order by e.code, e.start_date, e.start_input_id");
+        protected List<string> EntityRows(string table = "entity") => Rows($@"select e.code, e.price, e.start_date, e.start_input_id, et.end_date, et.end_input_id
+from ""{table}"" e left join ""{table}_end"" et on e.id = et.id order by e.code, e.start_date, e.start_input_id");
 
         /// <summary>
         /// A reader over rows of code, region, name 'n', price and active true, in the entity table's columns.
@@ -86,9 +86,9 @@ from entity e left join entity_end et on e.id = et.id order by e.code, e.start_d
             return new DataReaderBase(table.CreateDataReader());
         }
 
-        protected long ReplaceEntities(DateTime inputDate, IDataReader reader, (string Col, object[] Values)[] batch = null, LogExceptionDelegate log = null, bool dryRun = false)
+        protected long ReplaceEntities(DateTime inputDate, IDataReader reader, (string Col, object[] Values)[] batch = null, LogExceptionDelegate log = null, bool dryRun = false, string table = "entity")
         {
-            return ReplaceEntitiesOrRecords.Replace(Connection, true, Schema, "entity", "audit", 7, inputDate, new DateTime(2026, 12, 24), batch, reader, 0, log, dryRun);
+            return ReplaceEntitiesOrRecords.Replace(Connection, true, Schema, table, "audit", 7, inputDate, new DateTime(2026, 12, 24), batch, reader, 0, log, dryRun);
         }
 
         protected static DateTime Date(int month) => new DateTime(2026, month, 1);

@@ -28,12 +28,10 @@ namespace PrilaNex.AppModel.Sql.Tests
         public void ATableNameThatNeedsQuotingIsReplaced()
         {
             Execute(@"create table ""Entity"" (like entity including all); create table ""Entity_end"" (like entity_end including all);");
-            ReplaceEntitiesOrRecords.Replace(Connection, true, Schema, "Entity", "audit", 7, Date(1), Date(1), null, EntityReader(("A", "north", 1), ("B", "north", 2)));
-            ReplaceEntitiesOrRecords.Replace(Connection, true, Schema, "Entity", "audit", 7, Date(2), Date(2), null, EntityReader(("A", "north", 10)));
+            ReplaceEntities(Date(1), EntityReader(("A", "north", 1), ("B", "north", 2)), table: "Entity");
+            ReplaceEntities(Date(2), EntityReader(("A", "north", 10)), table: "Entity");
 
-            Assert.Equal(new[] { "A 1 2026-01-01 1 2026-02-01 2", "A 10 2026-02-01 2", "B 2 2026-01-01 1 2026-02-01 2" },
-                Rows(@"select e.code, e.price, e.start_date, e.start_input_id, et.end_date, et.end_input_id
-from ""Entity"" e left join ""Entity_end"" et on e.id = et.id order by e.code, e.start_date"));
+            Assert.Equal(new[] { "A 1 2026-01-01 1 2026-02-01 2", "A 10 2026-02-01 2", "B 2 2026-01-01 1 2026-02-01 2" }, EntityRows("Entity"));
         }
 
         [Fact]
