@@ -81,7 +81,7 @@ namespace PrilaNex.AppModel.Sql
         private static string CreateTempTable(
             string schemaName,
             string tableName,
-            List<string> columNames,
+            List<string> columnNames,
             ScopedDbConnection connection,
             long inputId,
             List<string> keyColumns,
@@ -92,11 +92,11 @@ namespace PrilaNex.AppModel.Sql
 
             var endTableName = tableName + "_end";
 
-            string columns = string.Join(", ", columNames.Select(t => Q(t)));
+            string columns = string.Join(", ", columnNames.Select(t => Q(t)));
 
             var cmd = connection.CreateCommand();
-            var postgresTemp = useTemporaryTables && dialect is SqlServerDialect ? "#" : "";
-            string tempTable = $"{postgresTemp}{tableName}__t{inputId:0}";
+            var sqlServerTemp = useTemporaryTables && dialect is SqlServerDialect ? "#" : "";
+            string tempTable = $"{sqlServerTemp}{tableName}__t{inputId:0}";
             
             cmd.CommandText = $"drop table if exists {Q(tempTable)}";
             cmd.ExecuteNonQuery();
@@ -134,7 +134,7 @@ where 1 = 0
         private static string CreateTempInsertedTableForSQLServer(
            string schemaName,
            string tableName,
-           List<string> columNames,
+           List<string> columnNames,
            ScopedDbConnection connection,
            long inputId,
            bool useTemporaryTables)
@@ -147,7 +147,7 @@ where 1 = 0
 
             if (dialect is SqlServerDialect)
             {
-                string columns = string.Join(", ", columNames.Select(t => Q(t)));
+                string columns = string.Join(", ", columnNames.Select(t => Q(t)));
                 var cmd = connection.CreateCommand();
                 cmd.CommandText = $"drop table if exists {Q(tempTableInserted)}";
                 cmd.ExecuteNonQuery();
@@ -412,10 +412,10 @@ where 1 = 0
                         ++i;
                     }
 
-                    int colCount = -1;
+                    int rowIndex = -1;
                     while (dataReader.Read())
                     {
-                        ++colCount;
+                        ++rowIndex;
                         writer.StartRow(); // default cancellation token
                         i = 0;
                         foreach (var name in columnNames)
@@ -442,13 +442,13 @@ where 1 = 0
                             ++i;
                         }
 
-                        if (colCount % 100000 == 0)
+                        if (rowIndex % 100000 == 0)
                         {
-                            log?.Invoke(LogSeverity.Debug, null, $"Wrote {colCount} rows");
+                            log?.Invoke(LogSeverity.Debug, null, $"Wrote {rowIndex} rows");
                         }
                     }
 
-                    log?.Invoke(LogSeverity.Debug, null, $"Writing complete after {colCount} rows"); 
+                    log?.Invoke(LogSeverity.Debug, null, $"Writing complete after {rowIndex} rows"); 
 
                     writer.Complete();
 
