@@ -456,26 +456,26 @@ where 1 = 0
                 }
 
                 // Update statistics
-                DbCommand cmd2 = connection.CreateCommand();
-                cmd2.CommandText = $"analyse {Q(tempTableName)}";
-                cmd2.CommandTimeout = commandTimeout;
-                cmd2.ExecuteNonQuery();
+                DbCommand cmd = connection.CreateCommand();
+                cmd.CommandText = $"analyse {Q(tempTableName)}";
+                cmd.CommandTimeout = commandTimeout;
+                cmd.ExecuteNonQuery();
 
             }
             else if (dialect is SqlServerDialect)
             {   
                 var stagingTableName = "#staging";
-                var cmd2 = connection.CreateCommand();
-                cmd2.CommandText = "drop table if exists " + stagingTableName;
-                cmd2.ExecuteNonQuery();
+                var cmd = connection.CreateCommand();
+                cmd.CommandText = "drop table if exists " + stagingTableName;
+                cmd.ExecuteNonQuery();
                 string nullStartDate = isEntity ? $"alter table {stagingTableName} alter column start_date date null;" : "";
-                cmd2.CommandText = $@"select * into {stagingTableName}
+                cmd.CommandText = $@"select * into {stagingTableName}
 from {Q(tempTableName)}
 where 1 = 0;
 
 alter table {stagingTableName} alter column start_input_id bigint null;
 {nullStartDate}";
-                cmd2.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
 
                 using (var writer = new System.Data.SqlClient.SqlBulkCopy(connection.Connection as System.Data.SqlClient.SqlConnection, System.Data.SqlClient.SqlBulkCopyOptions.Default, (System.Data.SqlClient.SqlTransaction)connection.Transaction))
                 {
@@ -496,12 +496,12 @@ alter table {stagingTableName} alter column start_input_id bigint null;
                 var startDate = isEntity ? ", start_date" : "";
                 var startDateValue = isEntity ? ", " + P("date") : "";
                 
-                cmd2.CommandText = $@"insert into {Q(tempTableName)} ({selectColumns}, start_input_id{startDate})
+                cmd.CommandText = $@"insert into {Q(tempTableName)} ({selectColumns}, start_input_id{startDate})
 select {selectColumns}, {P("inputId")}{startDateValue} from {stagingTableName}
 ";
-                cmd2.AddParameter("date", inputDate);
-                cmd2.AddParameter("inputId", inputId);
-                cmd2.ExecuteNonQuery();
+                cmd.AddParameter("date", inputDate);
+                cmd.AddParameter("inputId", inputId);
+                cmd.ExecuteNonQuery();
 
             }
         }
@@ -538,57 +538,57 @@ select {selectColumns}, {P("inputId")}{startDateValue} from {stagingTableName}
 
             var endDateSelectColumnString = isEntity ? ", et.end_date" : "";
 
-            var cmd2 = connection.CreateCommand();
-            cmd2.CommandTimeout = commandTimeout;
+            var cmd = connection.CreateCommand();
+            cmd.CommandTimeout = commandTimeout;
 
             var sqlServerTemp = useTemporaryTables && dialect is SqlServerDialect ? "#" : "";
-            string fmt = $"{sqlServerTemp}{tableName}__f{inputId:0}";
+            string fullMainTable = $"{sqlServerTemp}{tableName}__f{inputId:0}";
             string ix = $"ix_{tableName}__f{inputId:0}";
 
-            cmd2.CommandText = $"drop table if exists {Q(fmt)}";
-            cmd2.ExecuteNonQuery();
+            cmd.CommandText = $"drop table if exists {Q(fullMainTable)}";
+            cmd.ExecuteNonQuery();
 
             if (dialect is PostgreSqlDialect)
             {
 
                 var temp = useTemporaryTables ? "temp" : "unlogged";
-                cmd2.CommandText = $@"
-create {temp} table {Q(fmt)} as 
+                cmd.CommandText = $@"
+create {temp} table {Q(fullMainTable)} as 
 select mt.*, et.end_input_id {endDateSelectColumnString}
 from {Q(schemaName)}.{Q(tableName)} as mt
 left join {Q(schemaName)}.{Q(endTableName)} as et
 on mt.{Q("id")} = et.{Q("id")}
 where ({effFilter}" + batchFilter + @")
 ";
-                cmd2.AddParameter("date", inputDate);
-                cmd2.AddParameter("inputId", inputId);
-                cmd2.ExecuteNonQuery();
+                cmd.AddParameter("date", inputDate);
+                cmd.AddParameter("inputId", inputId);
+                cmd.ExecuteNonQuery();
             }
             else if (dialect is SqlServerDialect)
             {
 
                 // SQL Server: cannot use INSERT INTO ... SELECT ... INTO (can't be both SELECT INTO and INSERT INTO)
                 // Workaround: CREATE TABLE with structure, then INSERT INTO ... SELECT
-                cmd2.CommandText = $@"
+                cmd.CommandText = $@"
 select mt.*, et.end_input_id{endDateSelectColumnString}
-into {Q(fmt)}
+into {Q(fullMainTable)}
 from {Q(schemaName)}.{Q(tableName)} as mt
 left join {Q(schemaName)}.{Q(endTableName)} as et
 on mt.{Q("id")} = et.{Q("id")}
 where 1 = 0
 ";
-                cmd2.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
 
-                cmd2.CommandText = $@"
-insert into {Q(fmt)}
+                cmd.CommandText = $@"
+insert into {Q(fullMainTable)}
 select mt.*, et.end_input_id{endDateSelectColumnString}
 from {Q(schemaName)}.{Q(tableName)} as mt
 left join {Q(schemaName)}.{Q(endTableName)} as et
 on mt.{Q("id")} = et.{Q("id")}
 where ({effFilter}" + batchFilter + @")
 ";
-                cmd2.AddParameter("date", inputDate);
-                cmd2.ExecuteNonQuery();
+                cmd.AddParameter("date", inputDate);
+                cmd.ExecuteNonQuery();
             }
 
             // Some dbs (e.g. Postgre) don't carry through the indexes created
@@ -598,22 +598,22 @@ where ({effFilter}" + batchFilter + @")
                 var effKeyCols = string.Join(", ", keyColumns.Select(k => Q(k)));
 
                 var ix_cmd = $@"
-create index {Q(ix)} on {Q(fmt)} ({effKeyCols});";
-                cmd2.CommandText = ix_cmd;
-                cmd2.Parameters.Clear();
-                cmd2.ExecuteNonQuery();
+create index {Q(ix)} on {Q(fullMainTable)} ({effKeyCols});";
+                cmd.CommandText = ix_cmd;
+                cmd.Parameters.Clear();
+                cmd.ExecuteNonQuery();
 
                 if (dialect is PostgreSqlDialect)
                 {
                     // Update statistics
-                    DbCommand cmd3 = connection.CreateCommand();
-                    cmd3.CommandText = $"analyse {Q(fmt)}";
-                    cmd3.CommandTimeout = commandTimeout;
-                    cmd3.ExecuteNonQuery();
+                    DbCommand analyseCmd = connection.CreateCommand();
+                    analyseCmd.CommandText = $"analyse {Q(fullMainTable)}";
+                    analyseCmd.CommandTimeout = commandTimeout;
+                    analyseCmd.ExecuteNonQuery();
                 }
             }
 
-            return fmt;
+            return fullMainTable;
         }
 
 
@@ -781,7 +781,7 @@ create index {Q(ix)} on {Q(fmt)} ({effKeyCols});";
                 effFilter = $"end_input_id is null";
             }
 
-            string fmt = Q(CreateTempFullMainTableAndInsertData(connection, schemaName, tableName, effFilter, batchFilterPart, inputDate, inputId, isEntityTable, commandTimeout, keyColumns, useTemporaryTables));
+            string fullMainTable = Q(CreateTempFullMainTableAndInsertData(connection, schemaName, tableName, effFilter, batchFilterPart, inputDate, inputId, isEntityTable, commandTimeout, keyColumns, useTemporaryTables));
 
 
             if (dryRun)
@@ -801,8 +801,8 @@ create index {Q(ix)} on {Q(fmt)} ({effKeyCols});";
 
             var endTableNonKeyColumns = nonKeyColumnIndices.Select(i => columns[i]).ToList();
 
-            var upsertKeyValuePairsPreppedForWhere = string.Join(" and ", keyColumns.Select(col => "tt." + Q(col) + " = " + fmt + "." + Q(col)));
-            var upsertKeyValuePairsPreppedForWhereIntersection = string.Join(" and ", keyColumns.Select(col => "ir." + Q(col) + " = " + fmt + "." + Q(col)));
+            var upsertKeyValuePairsPreppedForWhere = string.Join(" and ", keyColumns.Select(col => "tt." + Q(col) + " = " + fullMainTable + "." + Q(col)));
+            var upsertKeyValuePairsPreppedForWhereIntersection = string.Join(" and ", keyColumns.Select(col => "ir." + Q(col) + " = " + fullMainTable + "." + Q(col)));
 
             List<string> endTableNonKeyColumnsAddParams = new List<string>();
             endTableNonKeyColumnsAddParams.AddRange(keyColumns);
@@ -816,11 +816,11 @@ create index {Q(ix)} on {Q(fmt)} ({effKeyCols});";
             var cmdOverlap = string.Empty;
             if (dialect is SqlServerDialect)
             {
-                cmdOverlap = fmt + @".id is not null and NOT Exists ((select " + string.Join(", ", endTableNonKeyColumns.Select(col => "tt." + Q(col))) + @") Intersect (select " + string.Join(", ", endTableNonKeyColumns.Select(col => fmt + "." + Q(col) + " ")) + "))";
+                cmdOverlap = fullMainTable + @".id is not null and NOT Exists ((select " + string.Join(", ", endTableNonKeyColumns.Select(col => "tt." + Q(col))) + @") Intersect (select " + string.Join(", ", endTableNonKeyColumns.Select(col => fullMainTable + "." + Q(col) + " ")) + "))";
             }
             else if (dialect is PostgreSqlDialect)
             {
-                cmdOverlap = fmt + ".id is not null and (" + string.Join(" or ", endTableNonKeyColumns.Select(col => "tt." + Q(col) + " Is Distinct from " + fmt + "." + Q(col) + " ")) + ")";
+                cmdOverlap = fullMainTable + ".id is not null and (" + string.Join(" or ", endTableNonKeyColumns.Select(col => "tt." + Q(col) + " Is Distinct from " + fullMainTable + "." + Q(col) + " ")) + ")";
             }
 
             DateTime? GetNextDate(string dateColumnName)
@@ -874,11 +874,11 @@ create index {Q(ix)} on {Q(fmt)} ({effKeyCols});";
 with inserted_rows as (
     with eff_table as (
 
-    select tt.*, {fmt}.{Q("id")}
+    select tt.*, {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    left join {fmt}
+    left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where {fmt}.{Q("id")} is null
+    where {fullMainTable}.{Q("id")} is null
 )
 insert into {Q(schemaName)}.{Q(tableName)} ({endTableUpsertNonKeyValuePairs})
 select {endTableUpsertNonKeyValuePairs} from eff_table
@@ -897,18 +897,18 @@ select {Q("id")}, {P("inputId")}, {P("next_date")} from inserted_rows;
                         cmd.CommandText = $@"
 -- case 2: effecItem is not null and item is null and effItem_end_date is null
 with eff_table as (
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{firstKey} is null and end_date is null
 )
 insert into {Q(schemaName)}.{Q(tableName)} ({upsertNonKeyValuePairs}, start_date, start_input_id)
 select {upsertNonKeyValuePairs}, {P("next_date")}, {P("inputId")} from eff_table;
 with eff_table as (
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{firstKey} is null and end_date is null
 )
@@ -922,9 +922,9 @@ select {Q("id")}, {P("inputId")}, {P("date")} from eff_table;
                         cmd.CommandText = $@"
 -- case 3: effecItem is not null and item is null and end_date is not null and end_date = next_date
 with eff_table as (
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{firstKey} is null and end_date is not null and end_date = {P("next_date")}
 )
@@ -942,9 +942,9 @@ where et.{Q("id")} = eff_table.{Q("id")};
 
 with eff_table as (
 
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{firstKey} is null and end_date is not null and end_date != {P("next_date")}
 ),
@@ -955,18 +955,18 @@ inserted_rows as (
     returning {Q("id")}, {upsertKeyValuePairs}
 ),
 combined_data as (
-    select ir.id, {fmt}.end_date
+    select ir.id, {fullMainTable}.end_date
     from inserted_rows ir
-    join {fmt} on {upsertKeyValuePairsPreppedForWhereIntersection}
+    join {fullMainTable} on {upsertKeyValuePairsPreppedForWhereIntersection}
 )
 insert into {Q(schemaName)}.{Q(endTableName)} ({Q("id")}, end_input_id, end_date)
 select id, {P("inputId")}, {Q("end_date")} from combined_data;
 
 with eff_table as (
 
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{firstKey} is null and end_date is not null and end_date != {P("next_date")}
 )
@@ -985,9 +985,9 @@ where et.{Q("id")} = eff_table.{Q("id")};
 with inserted_rows as (
     with eff_table as (
 
-    select tt.*, {fmt}.{Q("id")}
+    select tt.*, {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date = {P("next_date")}
 )
@@ -1000,9 +1000,9 @@ select {Q("id")}, {P("inputId")}, {P("next_date")} from inserted_rows;
 
 with eff_table as (
 
-    select {fmt}.{Q("id")}
+    select {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date = {P("next_date")}
 )
@@ -1020,9 +1020,9 @@ where et.{Q("id")} = eff_table.{Q("id")};
 with inserted_rows as (
     with eff_table as (
 
-    select tt.*, {fmt}.{Q("id")}
+    select tt.*, {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is null and {cmdOverlap}
 )
@@ -1035,9 +1035,9 @@ select {Q("id")}, {P("inputId")}, {P("next_date")} from inserted_rows;";
                         ExecuteStep("6-A");
 
                         cmd.CommandText = $@"with eff_table as (
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is null and {cmdOverlap}
 )
@@ -1047,9 +1047,9 @@ select {upsertNonKeyValuePairs}, {P("next_date")}, {P("inputId")} from eff_table
 
                         cmd.CommandText = $@"with eff_table as (
 
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is null and {cmdOverlap}
 )
@@ -1067,9 +1067,9 @@ select {Q("id")}, {P("inputId")}, {P("date")} from eff_table;
 with inserted_rows as (
     with eff_table as (
 
-    select tt.*, {fmt}.{Q("id")}
+    select tt.*, {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is not null and end_date != {P("next_date")} 
 )
@@ -1082,9 +1082,9 @@ select {Q("id")}, {P("inputId")}, {P("next_date")} from inserted_rows;
 
  with eff_table as (
 
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is not null and end_date != {P("next_date")}
 ),
@@ -1095,17 +1095,17 @@ inserted_rows as (
 
 ),
 combined_data as (
-    select ir.id, {fmt}.end_date
+    select ir.id, {fullMainTable}.end_date
     from inserted_rows ir
-    inner join {fmt} on {upsertKeyValuePairsPreppedForWhereIntersection}
+    inner join {fullMainTable} on {upsertKeyValuePairsPreppedForWhereIntersection}
 )
 insert into {Q(schemaName)}.{Q(endTableName)} ({Q("id")}, end_input_id, end_date)
 select {Q("id")}, {P("inputId")}, {Q("end_date")} from combined_data;
 
 with eff_table as (
-    select {fmt}.id
+    select {fullMainTable}.id
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is not null and end_date != {P("next_date")}
 )
@@ -1128,11 +1128,11 @@ declare @InsertedRows table (id int, end_date date);
 
 with eff_table as (
 
-    select tt.*, {fmt}.{Q("id")}
+    select tt.*, {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    left join {fmt}
+    left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where {fmt}.{Q("id")} is null
+    where {fullMainTable}.{Q("id")} is null
 )
 insert into {Q(schemaName)}.{Q(tableName)} ({endTableUpsertNonKeyValuePairs})
 output {insertedColumns} into {inserted}
@@ -1145,9 +1145,9 @@ select id, {P("inputId")}, {P("next_date")} from {inserted};
 
 -- case 2: effecItem is not null and item is null and effItem_end_date is null
 with eff_table as (
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{firstKey} is null and end_date is null
 )
@@ -1155,9 +1155,9 @@ insert into {Q(schemaName)}.{Q(tableName)} ({upsertNonKeyValuePairs}, start_date
 select {upsertNonKeyValuePairs}, {P("next_date")}, {P("inputId")} from eff_table;
 
 with eff_table as (
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{firstKey} is null and end_date is null
 )
@@ -1168,9 +1168,9 @@ select {Q("id")}, {P("inputId")}, {P("date")} from eff_table;
 
 -- case 3: effecItem is not null and item is null and end_date is not null and end_date = next_date
 with eff_table as (
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{firstKey} is null and end_date is not null and end_date = {P("next_date")}
 )
@@ -1186,9 +1186,9 @@ delete from @InsertedRows;
 delete from {inserted};
 with eff_table as (
 
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{firstKey} is null and end_date is not null and end_date != {P("next_date")}
 )
@@ -1197,9 +1197,9 @@ output {insertedColumns} into {inserted}
 select {upsertNonKeyValuePairs}, {P("next_date")}, {P("inputId")} from eff_table;
 
 insert into @InsertedRows (id, end_date)
-select ir.id, {fmt}.end_date
+select ir.id, {fullMainTable}.end_date
 from {inserted} ir
-join {fmt} on {upsertKeyValuePairsPreppedForWhereIntersection};
+join {fullMainTable} on {upsertKeyValuePairsPreppedForWhereIntersection};
 
 insert into {Q(schemaName)}.{Q(endTableName)} ({Q("id")}, end_input_id, end_date)
 select id, {P("inputId")}, end_date from @InsertedRows;
@@ -1207,9 +1207,9 @@ select id, {P("inputId")}, end_date from @InsertedRows;
 
 with eff_table as (
 
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{firstKey} is null and end_date is not null and end_date != {P("next_date")}
 )
@@ -1225,9 +1225,9 @@ delete from {inserted};
 
 with eff_table as (
 
-    select tt.*, {fmt}.{Q("id")}
+    select tt.*, {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date = {P("next_date")}
 )
@@ -1240,9 +1240,9 @@ select id, {P("inputId")}, {P("next_date")} from {inserted};
 
 with eff_table as (
 
-    select tt.*, {fmt}.{Q("id")}
+    select tt.*, {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date = {P("next_date")}
 )
@@ -1257,9 +1257,9 @@ join eff_table on et.{Q("id")} = eff_table.{Q("id")};
 delete from {inserted};
 with eff_table as (
 
-    select tt.*, {fmt}.{Q("id")}
+    select tt.*, {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is null and {cmdOverlap}
 )
@@ -1272,9 +1272,9 @@ select id, {P("inputId")}, {P("next_date")} from {inserted};
 
 
 with eff_table as (
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is null and {cmdOverlap}
 )
@@ -1282,9 +1282,9 @@ insert into {Q(schemaName)}.{Q(tableName)} ({upsertNonKeyValuePairs}, start_date
 select {upsertNonKeyValuePairs}, {P("next_date")}, {P("inputId")} from eff_table;
 with eff_table as (
 
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is null and {cmdOverlap}
 )
@@ -1300,9 +1300,9 @@ delete from {inserted};
 
 with eff_table as (
 
-    select tt.*, {fmt}.{Q("id")}
+    select tt.*, {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is not null and end_date != {P("next_date")} 
 )
@@ -1318,9 +1318,9 @@ delete from {inserted};
 
 with eff_table as (
 
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is not null and end_date != {P("next_date")}
 )
@@ -1329,18 +1329,18 @@ output {insertedColumns} into {inserted}
 select {upsertNonKeyValuePairs}, {P("next_date")}, {P("inputId")} from eff_table;
 
 insert into @InsertedRows (id, end_date)
-select ir.id, {fmt}.end_date
+select ir.id, {fullMainTable}.end_date
 from {inserted} ir
-join {fmt} on {upsertKeyValuePairsPreppedForWhereIntersection};
+join {fullMainTable} on {upsertKeyValuePairsPreppedForWhereIntersection};
 
 insert into {Q(schemaName)}.{Q(endTableName)} ({Q("id")}, end_input_id, end_date)
 select id, {P("inputId")}, end_date from @InsertedRows;
 
 
 with eff_table as (
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    inner join {fmt}
+    inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where end_date is not null and end_date != {P("next_date")}
 )
@@ -1406,9 +1406,9 @@ with eff_table as (
     -- eff_table = temptable - (temptable ∩ table) 
     select tt.*
     from {Q(tempTableName)} as tt
-    left join {fmt}
+    left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where {fmt}.{Q("id")} is null
+    where {fullMainTable}.{Q("id")} is null
 )
 insert into {Q(schemaName)}.{Q(tableName)} ({endTableUpsertNonKeyValuePairs})
 select {endTableUpsertNonKeyValuePairs} from eff_table;
@@ -1424,7 +1424,7 @@ with eff_table as (
    -- eff_table = temptable ∩ table - values which satisfy all fields
     select tt.*
     from {Q(tempTableName)} as tt
-    left join {fmt}
+    left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where {cmdOverlap} 
 )
@@ -1439,9 +1439,9 @@ select {endTableUpsertNonKeyValuePairs} from eff_table;
                     cmd.CommandText = @$"
 with eff_table as (
     -- eff_table = temptable ∩ table
-    select tt.*, {fmt}.{Q("id")}
+    select tt.*, {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    left join {fmt}
+    left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where {cmdOverlap} 
 )
@@ -1455,9 +1455,9 @@ with eff_table as (
 
 with eff_table as (
     -- eff_table = table - (temptable ∩ table)
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{Q(keyColumns.First())} is null
 )
@@ -1511,9 +1511,9 @@ with eff_table as (
     -- eff_table = temptable - (temptable ∩ table) 
     select tt.*
     from {Q(tempTableName)} as tt
-    left join {fmt}
+    left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where {fmt}.{Q("id")} is null
+    where {fullMainTable}.{Q("id")} is null
 )
 insert into {Q(schemaName)}.{Q(tableName)} ({endTableUpsertNonKeyValuePairs})
 select {endTableUpsertNonKeyValuePairs} from eff_table;
@@ -1525,7 +1525,7 @@ with eff_table as (
    -- eff_table = temptable ∩ table - values which satisfy all fields
     select tt.*
     from {Q(tempTableName)} as tt
-    left join {fmt}
+    left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where {cmdOverlap} 
 )
@@ -1534,9 +1534,9 @@ select {endTableUpsertNonKeyValuePairs} from eff_table;
 
 with eff_table as (
     -- eff_table = temptable ∩ table
-    select tt.*, {fmt}.{Q("id")}
+    select tt.*, {fullMainTable}.{Q("id")}
     from {Q(tempTableName)} as tt
-    left join {fmt}
+    left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where {cmdOverlap} 
 )
@@ -1544,9 +1544,9 @@ with eff_table as (
 
 with eff_table as (
     -- eff_table = table - (temptable ∩ table)
-    select {fmt}.*
+    select {fullMainTable}.*
     from {Q(tempTableName)} as tt
-    right join {fmt}
+    right join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
     where tt.{Q(keyColumns.First())} is null
 )
