@@ -65,17 +65,10 @@ namespace PrilaNex.AppModel.Sql
             adapter.SelectCommand.UpdatedRowSource = UpdateRowSource.None;
             adapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
 
-            try
-            {
-                var table = new DataTable();
-                adapter.FillSchema(table, SchemaType.Source);
+            var table = new DataTable();
+            adapter.FillSchema(table, SchemaType.Source);
 
-                return (table, adapter);
-            }
-            catch
-            {
-                throw;
-            }
+            return (table, adapter);
         }
 
         private static string CreateTempTable(
@@ -206,7 +199,7 @@ where 1 = 0
                 }
                 else // parsing data columns
                 {
-                    if (!colIndices.TryGetValue(colName, out int colInd))
+                    if (!colIndices.TryGetValue(colName, out _))
                         throw new InvalidOperationException($"The column {colName} does not exist in the table {schemaName}.{tableName}");
                     dict.Add(colName, i);
                 }
@@ -256,8 +249,6 @@ where 1 = 0
         {
             if (batch == null || batch.Length == 0)
                 return;
-
-            Dictionary<string, HashSet<string>> batchUniqueVals = new Dictionary<string, HashSet<string>>();
 
             if (dataReader is DataReaderBase dataReaderBase)
             {
@@ -491,7 +482,6 @@ alter table {stagingTableName} alter column start_input_id bigint null;
                     writer.WriteToServer(dataReader);
                 }
 
-                var columns = string.Join(", ", columnNames.Select(t => Q(t)));
                 var selectColumns = string.Join(", ", columnNames.Where(t => t != "start_input_id" && t != "start_date").Select(t => Q(t)));
                 var startDate = isEntity ? ", start_date" : "";
                 var startDateValue = isEntity ? ", " + P("date") : "";
@@ -597,9 +587,8 @@ where ({effFilter}" + batchFilter + @")
             {
                 var effKeyCols = string.Join(", ", keyColumns.Select(k => Q(k)));
 
-                var ix_cmd = $@"
+                cmd.CommandText = $@"
 create index {Q(ix)} on {Q(fullMainTable)} ({effKeyCols});";
-                cmd.CommandText = ix_cmd;
                 cmd.Parameters.Clear();
                 cmd.ExecuteNonQuery();
 
@@ -685,27 +674,10 @@ create index {Q(ix)} on {Q(fullMainTable)} ({effKeyCols});";
 
             // make/get the List<string>
             var columns = columnSchema.Columns.Cast<DataColumn>().Select(t => t.ColumnName).ToList();
-            var endColumns = endColumnSchema.Columns.Cast<DataColumn>().Select(t => t.ColumnName).ToList();
-
-            if (isEntityTable)
-            {
-                var startDateInd = columns.IndexOf("start_date");
-            }
-
-            var startInputIdInd = columns.IndexOf("start_input_id");
-
-            if (isEntityTable)
-            {
-                var endDateInd = endColumns.IndexOf("end_date");
-            }
-
-            var endInputIdInd = endColumns.IndexOf("end_input_id");
 
             var idInd = columns.IndexOf("id");
 
             var uidInd = columns.IndexOf("uid");
-
-            var keyColumnIndices = columnSchema.PrimaryKey.Select(c => c.Ordinal).ToList();
 
             var nonKeyColumnIndices = columnSchema.Columns.Cast<DataColumn>().Select(t => t.Ordinal).
                 Except(columnSchema.PrimaryKey.Select(t => t.Ordinal).ToList()).ToList().Except(new List<int> { idInd, uidInd });
@@ -771,10 +743,8 @@ create index {Q(ix)} on {Q(fullMainTable)} ({effKeyCols});";
 
             if (isEntityTable)
             {
-                string qdp = P("date");
-                string qrep = qdp + " >= start_date and (end_date is null or " + qdp + " < end_date)";
-
-                effFilter = qrep;
+                string datePlaceHolder = P("date");
+                effFilter = datePlaceHolder + " >= start_date and (end_date is null or " + datePlaceHolder + " < end_date)";
             }
             else
             {
@@ -795,7 +765,7 @@ create index {Q(ix)} on {Q(fullMainTable)} ({effKeyCols});";
             // Update tables based on comparison between existing data and new data in temporary table
             //
 
-            var upsertKeyValuePairs = string.Join(",", keyColumns.Select(col => Q(col)!));
+            var upsertKeyValuePairs = string.Join(",", keyColumns.Select(col => Q(col)));
             var endTableUpsertNonKeyValuePairs = string.Join(", ", nonIdColumns.Select(col => Q(col)));
             var upsertNonKeyValuePairs = string.Join(", ", nonIdColumns.Where(t => t != "start_date" && t != "start_input_id").Select(col => Q(col)));
 
@@ -1558,9 +1528,7 @@ with eff_table as (
 
                 cmd.ExecuteNonQuery();
             }
-            {
-                if (log != null) log(LogSeverity.Debug, null, "Replace complete table:" + tableName);
-            }
+            if (log != null) log(LogSeverity.Debug, null, "Replace complete table:" + tableName);
             return inputId;
 #endregion
         }
