@@ -774,23 +774,23 @@ create index {Q(ix)} on {Q(fullMainTable)} ({effKeyCols});";
             var upsertKeyValuePairsPreppedForWhere = string.Join(" and ", keyColumns.Select(col => "tt." + Q(col) + " = " + fullMainTable + "." + Q(col)));
             var upsertKeyValuePairsPreppedForWhereIntersection = string.Join(" and ", keyColumns.Select(col => "ir." + Q(col) + " = " + fullMainTable + "." + Q(col)));
 
-            List<string> endTableNonKeyColumnsAddParams = new List<string>();
-            endTableNonKeyColumnsAddParams.AddRange(keyColumns);
+            List<string> insertedTableColumns = new List<string>();
+            insertedTableColumns.AddRange(keyColumns);
             
-            var insertedTableInSQLServerName = CreateTempInsertedTableForSQLServer(schemaName, tableName, endTableNonKeyColumnsAddParams, connection, inputId, useTemporaryTables);
-            endTableNonKeyColumnsAddParams.Insert(0, "id");
-            var insertedInSQLServerColumnsPreppedForupdate = string.Join(", ", endTableNonKeyColumnsAddParams.Select(col => "inserted." + Q(col)));
+            var insertedTableInSQLServerName = CreateTempInsertedTableForSQLServer(schemaName, tableName, insertedTableColumns, connection, inputId, useTemporaryTables);
+            insertedTableColumns.Insert(0, "id");
+            var insertedInSQLServerColumnsPreppedForUpdate = string.Join(", ", insertedTableColumns.Select(col => "inserted." + Q(col)));
 
 
 
-            var cmdOverlap = string.Empty;
+            var changedRowsFilter = string.Empty;
             if (dialect is SqlServerDialect)
             {
-                cmdOverlap = fullMainTable + @".id is not null and NOT Exists ((select " + string.Join(", ", endTableNonKeyColumns.Select(col => "tt." + Q(col))) + @") Intersect (select " + string.Join(", ", endTableNonKeyColumns.Select(col => fullMainTable + "." + Q(col) + " ")) + "))";
+                changedRowsFilter = fullMainTable + @".id is not null and NOT Exists ((select " + string.Join(", ", endTableNonKeyColumns.Select(col => "tt." + Q(col))) + @") Intersect (select " + string.Join(", ", endTableNonKeyColumns.Select(col => fullMainTable + "." + Q(col) + " ")) + "))";
             }
             else if (dialect is PostgreSqlDialect)
             {
-                cmdOverlap = fullMainTable + ".id is not null and (" + string.Join(" or ", endTableNonKeyColumns.Select(col => "tt." + Q(col) + " Is Distinct from " + fullMainTable + "." + Q(col) + " ")) + ")";
+                changedRowsFilter = fullMainTable + ".id is not null and (" + string.Join(" or ", endTableNonKeyColumns.Select(col => "tt." + Q(col) + " Is Distinct from " + fullMainTable + "." + Q(col) + " ")) + ")";
             }
 
             DateTime? GetNextDate(string dateColumnName)
@@ -994,7 +994,7 @@ with inserted_rows as (
     from {Q(tempTableName)} as tt
     inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where end_date is null and {cmdOverlap}
+    where end_date is null and {changedRowsFilter}
 )
 insert into {Q(schemaName)}.{Q(tableName)} ({endTableUpsertNonKeyValuePairs})
 select {endTableUpsertNonKeyValuePairs} from eff_table
@@ -1009,7 +1009,7 @@ select {Q("id")}, {P("inputId")}, {P("next_date")} from inserted_rows;";
     from {Q(tempTableName)} as tt
     inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where end_date is null and {cmdOverlap}
+    where end_date is null and {changedRowsFilter}
 )
 insert into {Q(schemaName)}.{Q(tableName)} ({upsertNonKeyValuePairs}, start_date, start_input_id)
 select {upsertNonKeyValuePairs}, {P("next_date")}, {P("inputId")} from eff_table;";
@@ -1021,7 +1021,7 @@ select {upsertNonKeyValuePairs}, {P("next_date")}, {P("inputId")} from eff_table
     from {Q(tempTableName)} as tt
     inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where end_date is null and {cmdOverlap}
+    where end_date is null and {changedRowsFilter}
 )
 insert into {Q(schemaName)}.{Q(endTableName)} ({Q("id")}, end_input_id, end_date)
 select {Q("id")}, {P("inputId")}, {P("date")} from eff_table;
@@ -1089,7 +1089,7 @@ where et.{Q("id")} = eff_table.{Q("id")};
                     else if (dialect is SqlServerDialect)
                     {
                         var inserted = Q(insertedTableInSQLServerName);
-                        var insertedColumns = insertedInSQLServerColumnsPreppedForupdate;
+                        var insertedColumns = insertedInSQLServerColumnsPreppedForUpdate;
 
                         cmd.CommandText = $@"
 
@@ -1231,7 +1231,7 @@ with eff_table as (
     from {Q(tempTableName)} as tt
     inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where end_date is null and {cmdOverlap}
+    where end_date is null and {changedRowsFilter}
 )
 insert into {Q(schemaName)}.{Q(tableName)} ({endTableUpsertNonKeyValuePairs})
 output {insertedColumns} into {inserted}
@@ -1246,7 +1246,7 @@ with eff_table as (
     from {Q(tempTableName)} as tt
     inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where end_date is null and {cmdOverlap}
+    where end_date is null and {changedRowsFilter}
 )
 insert into {Q(schemaName)}.{Q(tableName)} ({upsertNonKeyValuePairs}, start_date, start_input_id)
 select {upsertNonKeyValuePairs}, {P("next_date")}, {P("inputId")} from eff_table;
@@ -1256,7 +1256,7 @@ with eff_table as (
     from {Q(tempTableName)} as tt
     inner join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where end_date is null and {cmdOverlap}
+    where end_date is null and {changedRowsFilter}
 )
 insert into {Q(schemaName)}.{Q(endTableName)} ({Q("id")}, end_input_id, end_date)
 select {Q("id")}, {P("inputId")}, {P("date")} from eff_table;
@@ -1396,7 +1396,7 @@ with eff_table as (
     from {Q(tempTableName)} as tt
     left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where {cmdOverlap} 
+    where {changedRowsFilter} 
 )
 insert into {Q(schemaName)}.{Q(tableName)} ({endTableUpsertNonKeyValuePairs})
 select {endTableUpsertNonKeyValuePairs} from eff_table;
@@ -1413,7 +1413,7 @@ with eff_table as (
     from {Q(tempTableName)} as tt
     left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where {cmdOverlap} 
+    where {changedRowsFilter} 
 )
 {endTableUpsertString}
 ";
@@ -1497,7 +1497,7 @@ with eff_table as (
     from {Q(tempTableName)} as tt
     left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where {cmdOverlap} 
+    where {changedRowsFilter} 
 )
 insert into {Q(schemaName)}.{Q(tableName)} ({endTableUpsertNonKeyValuePairs})
 select {endTableUpsertNonKeyValuePairs} from eff_table;
@@ -1508,7 +1508,7 @@ with eff_table as (
     from {Q(tempTableName)} as tt
     left join {fullMainTable}
     on {upsertKeyValuePairsPreppedForWhere}
-    where {cmdOverlap} 
+    where {changedRowsFilter} 
 )
 {endTableUpsertString}
 
