@@ -663,8 +663,8 @@ create index {Q(ix)} on {Q(fullMainTable)} ({effKeyCols});";
                 dialect, 
                 commandTimeout);
 
-            // Get a table of columns
-            var (endColumnSchema, _) = GetTableSchema(
+            // Read the end table's schema too, which fails early when the end table is missing
+            GetTableSchema(
                 schemaName, 
                 endTableName, 
                 connection, 
